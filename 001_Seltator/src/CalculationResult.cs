@@ -1,0 +1,43 @@
+namespace Seltator
+{
+    /// <summary>
+    /// The LCA result of one material: its factor per unit (ResultByVolume), its absolute emissions
+    /// and, when built from the cache, its share of the total and its quintile rankings.
+    /// </summary>
+    public class CalculationResult
+    {
+        public string Category { get; set; }
+
+        public string Class { get; set; }
+
+        public string Type { get; set; }
+
+        public string Unit { get; set; }
+
+        public string IFCMaterial { get; set; }
+
+        public string ResultStatus { get; set; }
+
+        public double ResultAbsolute { get; set; }
+
+        public double ResultByVolume { get; set; }
+
+        public string IdData { get; set; }
+
+        public string DataLabel { get; set; }
+
+        public double PercentOfTotal { get; set; }
+
+        public double IntensityQuintile { get; set; }
+
+        public int AbsoluteShareQuintile { get; set; }
+
+        public string Warning { get; set; }
+
+        public bool IsValidThickness { get; set; }
+
+        public double Thickness { get; set; }
+
+        public string UserClassification { get; set; }
+    }
+}
