@@ -11,12 +11,9 @@ using Xunit;
 
 public class LibraryTests
 {
-    static readonly string CacheFile = Path.Combine(Path.GetDirectoryName(typeof(Interface).Assembly.Location), "cache.bin");
+    static readonly string CacheFile = TestEnvironment.CacheFile;
 
-    static LibraryTests()
-    {
-        Environment.SetEnvironmentVariable("Appdata", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "appdata-" + Guid.NewGuid())).FullName);
-    }
+    public LibraryTests() => TestEnvironment.Start();
 
     static object Entry(string name, double factor, string status = "OK") =>
         new { Category = "Frame", Class = "IfcBeam", Name = name, Type = "T", Unit = "M3", Thickness = 0.0, IdData = "id-" + name, DataLabel = name, Value = factor, Classification = "", Status = status, Warning = "" };

@@ -599,8 +599,8 @@ namespace Seltator
             Http.CallFileUpload(filePath, true, pluginversion);
 
             // The download path is rebuilt under the plug-in's AppData folder from the uploaded
-            // file's name, so the name gains a second extension.
-            filePath = Environment.ExpandEnvironmentVariables("%Appdata%") + "\\Seltator\\LCA" + revitversion + "\\" + filename + ".xlsx";
+            // file's name, so the results are asked for under the name that was uploaded.
+            filePath = Environment.ExpandEnvironmentVariables("%Appdata%") + "\\Seltator\\LCA" + revitversion + "\\" + Path.GetFileNameWithoutExtension(filename) + ".xlsx";
             filename = Path.GetFileName(filePath);
             var stream = Http.GetResultsHttpTask(filePath, filename, revitversion, pluginversion);
             if (stream != null)
