@@ -155,7 +155,7 @@ namespace Tekla_MIVITIX_export
 
                // The assembly is loaded from bytes, so no file is left on disk. It stays loaded
                // for the life of the process.
-               Assembly assembly = Assembly.Load(ms.ToArray());
+               System.Reflection.Assembly assembly = System.Reflection.Assembly.Load(ms.ToArray());
                customFunctionsType = assembly.GetType("Tekla_MIVITIX_export.CustomFunctions");
             }
          }
