@@ -99,7 +99,7 @@ namespace Seltator
         private IEnumerable<CalculationResult> UpdateResults(List<MaterialInfo> materials)
         {
             // This is declared outside the loops. A material whose Unit matches no case below
-            // keeps the quantity of the previous material, or 0 if it is the first.
+            // has quantity 0.
             var quantity = 0d;
             var dict = new Dictionary<QuintileKey, double>();
             var dict2 = new Dictionary<QuintileKey, double>();
@@ -138,6 +138,9 @@ namespace Seltator
                         case "UNIT":
                             quantity = material.Pcs;
                             break;
+                        default:
+                            quantity = 0;
+                            break;
                     }
 
                     var result = co2e * quantity;
@@ -170,6 +173,9 @@ namespace Seltator
                             break;
                         case "UNIT":
                             quantity = material.Pcs;
+                            break;
+                        default:
+                            quantity = 0;
                             break;
                     }
 
@@ -243,9 +249,9 @@ namespace Seltator
                 var quintile = dict.Count / 5.0;
                 foreach (var item in dict)
                 {
-                    // The match back to a result ignores Category. The first result with equal
-                    // class, name, type, unit and absolute value receives the quintile.
-                    var r = results.FirstOrDefault(p => p.Class == item.Key.Class && p.IFCMaterial == item.Key.Name && p.Type == item.Key.Type && p.Unit == item.Key.Unit && p.ResultAbsolute == item.Key.Absolute);
+                    // The first result with equal category, class, name, type, unit and absolute
+                    // value receives the quintile.
+                    var r = results.FirstOrDefault(p => p.Category == item.Key.Category && p.Class == item.Key.Class && p.IFCMaterial == item.Key.Name && p.Type == item.Key.Type && p.Unit == item.Key.Unit && p.ResultAbsolute == item.Key.Absolute);
                     if (r != null)
                     {
                         if (quintileNumber <= Math.Round(quintile))
@@ -280,7 +286,7 @@ namespace Seltator
                 quintile = dict2.Count / 5.0;
                 foreach (var item in dict2)
                 {
-                    var r = results.FirstOrDefault(p => p.Class == item.Key.Class && p.IFCMaterial == item.Key.Name && p.Type == item.Key.Type && p.Unit == item.Key.Unit && p.ResultAbsolute == item.Key.Absolute);
+                    var r = results.FirstOrDefault(p => p.Category == item.Key.Category && p.Class == item.Key.Class && p.IFCMaterial == item.Key.Name && p.Type == item.Key.Type && p.Unit == item.Key.Unit && p.ResultAbsolute == item.Key.Absolute);
                     if (r != null)
                     {
                         if (quintileNumber <= Math.Round(quintile))
@@ -434,6 +440,7 @@ namespace Seltator
             {
                 // The handler resolves a requested assembly by simple name among those already
                 // loaded, and returns null if none matches.
+                AppDomain.CurrentDomain.AssemblyResolve -= this.CurrentDomain_AssemblyResolve;
                 AppDomain.CurrentDomain.AssemblyResolve += this.CurrentDomain_AssemblyResolve;
                 var address = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "cache.bin");
                 var file = new FileStream(address, FileMode.OpenOrCreate);
@@ -451,14 +458,17 @@ namespace Seltator
         {
             try
             {
+                AppDomain.CurrentDomain.AssemblyResolve -= this.CurrentDomain_AssemblyResolve;
                 AppDomain.CurrentDomain.AssemblyResolve += this.CurrentDomain_AssemblyResolve;
                 var address = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "cache.bin");
                 if (File.Exists(address))
                 {
-                    var file = new FileStream(address, FileMode.Open);
-                    this.dictApiCache = new Dictionary<CacheKey, Tuple<string, string, double, string, string, string>>();
-                    this.dictApiCache = ReadCache(file);
-                    file.Close();
+                    using (var file = new FileStream(address, FileMode.Open))
+                    {
+                        this.dictApiCache = new Dictionary<CacheKey, Tuple<string, string, double, string, string, string>>();
+                        this.dictApiCache = ReadCache(file);
+                        file.Close();
+                    }
                 }
             }
             catch
@@ -474,11 +484,13 @@ namespace Seltator
         {
             if (File.Exists(path))
             {
-                var file = new FileStream(path, FileMode.Open);
-                this.dictApiCache = new Dictionary<CacheKey, Tuple<string, string, double, string, string, string>>();
-                this.dictApiCache = ReadCache(file);
-                file.Close();
-                return this.dictApiCache;
+                using (var file = new FileStream(path, FileMode.Open))
+                {
+                    this.dictApiCache = new Dictionary<CacheKey, Tuple<string, string, double, string, string, string>>();
+                    this.dictApiCache = ReadCache(file);
+                    file.Close();
+                    return this.dictApiCache;
+                }
             }
 
             return null;
