@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using NPOI.XSSF.UserModel;
 using Seltator;
+using Tekla.Structures.Model;
 using Tekla_MIVITIX_export;
 using Xunit;
 
@@ -57,6 +58,24 @@ public class ProgramTests
     }
 
     [Fact]
+    public void RowsThatRoundingMakesAlikeAreJoined()
+    {
+        var model = OpenSampleModel();
+        File.AppendAllLines(Path.Combine(model, "model.txt"), new[] { "ASSEMBLY;5;0", "BEAM;501;5;NAME=BEAM;MATERIAL=S355J2;PROFILE=HEA300;LENGTH=6000.2;VOLUME=67860000;WEIGHT=532.7;UDA:int:FIRE_CLASS=60", "ASSEMBLY;6;0", "BEAM;601;6;NAME=BEAM;MATERIAL=S355J2;PROFILE=HEA300;LENGTH=6000.2;VOLUME=67860000;WEIGHT=532.7;UDA:int:FIRE_CLASS=60" });
+        var settings = Path.Combine(model, Constants.EXPORT_SETTINGS_FILE);
+        File.WriteAllText(settings, File.ReadAllText(settings).Replace("unit=\"m\" precision=\"2\"", "unit=\"m\" precision=\"4\""));
+        var work = new Work(new Log(Path.Combine(model, Constants.LOG_FILE)));
+        var assemblies = new Model().GetModelObjectSelector().GetAllObjectsWithType(ModelObject.ModelObjectEnum.ASSEMBLY);
+        while (assemblies.MoveNext())
+        {
+            work.WriteAssemblyData(assemblies.Current as Assembly);
+        }
+
+        work.RoundValues();
+        Assert.Equal(4, work.DataStrings["BEAM;;S355J2;HEA300;6;0.272;2130.8;60;"]);
+    }
+
+    [Fact]
     public void SnippetsCompileAgainstTheOldModelDllAndASnippetThatDoesNotGivesNoTypeButLoggedErrors()
     {
         var xsbin = TestEnvironment.Folder("xsbin-" + Guid.NewGuid());
@@ -73,7 +92,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void AnUploadWithAWrongSecurityTokenIsSavedAsHtml()
+    public void AnUploadWithAWrongSecurityOrAccessTokenIsSavedAsHtml()
     {
         var model = OpenSampleModel();
         File.WriteAllLines(Path.Combine(model, Constants.CSV_DATA_FILE), new[] { "OBJECT_TYPE;UNIT_PCS", "BEAM;2" });
@@ -88,6 +107,10 @@ public class ProgramTests
         }
 
         Assert.Contains("the security token is not valid", File.ReadAllText(Path.Combine(model, "MIVITIX_Data.html")));
+
+        File.WriteAllLines(Path.Combine(model, Constants.CSV_DATA_FILE), new[] { "OBJECT_TYPE;UNIT_PCS", "BEAM;2" });
+        new DataTransfer(Path.Combine(model, Constants.XLSX_DATA_FILE), new Log(Path.Combine(model, Constants.LOG_FILE))).WriteExcelBy_Web_API("not given by a login");
+        Assert.Contains("the access token is not valid", File.ReadAllText(Path.Combine(model, "MIVITIX_Data.html")));
     }
 
     [Fact]

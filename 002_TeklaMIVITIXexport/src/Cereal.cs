@@ -160,11 +160,13 @@ namespace Tekla_MIVITIX_export
 
         public static ExportData DeserializeData(string configFile)
         {
-            StreamReader reader = new StreamReader(configFile);
-            XmlSerializer serializer = new XmlSerializer(typeof(ExportData));
-            ExportData exportDataFormat = serializer.Deserialize(reader) as ExportData;
-            reader.Close();
-            return exportDataFormat;
+            using (StreamReader reader = new StreamReader(configFile))
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(ExportData));
+                ExportData exportDataFormat = serializer.Deserialize(reader) as ExportData;
+                reader.Close();
+                return exportDataFormat;
+            }
         }
     }
 }

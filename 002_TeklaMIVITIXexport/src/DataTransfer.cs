@@ -65,8 +65,8 @@ namespace Tekla_MIVITIX_export
          }
          finally
          {
-            // Only the workbooks are closed; the Excel application object is left as it is.
             workbooks.Close();
+            xlApp.Quit();
          }
       }
 
@@ -138,6 +138,7 @@ namespace Tekla_MIVITIX_export
                   formData.Add(new StringContent(Constants.TEKLA_SECURITY_TOKEN), "securityToken");
 
                   client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("multipart/form-data"));
+                  client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
 
                   using (var response = client.PostAsync(Constants.POST_URL, formData))
                   {

@@ -69,7 +69,10 @@ namespace Tekla_MIVITIX_export
             AddUdas(allSingleRebars, ref udas);
 
             //Go into create to see what is the type of the UDAs gained from Custom functions.
-            udas.Add("CUSTOM", "string");
+            if (!udas.TryGetValue("CUSTOM", out _))
+            {
+                udas.Add("CUSTOM", "string");
+            }
 
             return udas;
         }

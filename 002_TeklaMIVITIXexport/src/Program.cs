@@ -22,7 +22,10 @@ namespace Tekla_MIVITIX_export
                     Application.Run(new Form1());
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message + "\n" + ex.StackTrace);
+            }
         }
 
         //In development Tekla provides different (dev) dlls, and app.config from the user doesn't include needed assemblyBindings.
@@ -50,6 +53,10 @@ namespace Tekla_MIVITIX_export
                     if (File.Exists(configFile))
                     {
                         var originalLines = File.ReadAllLines(configFile).ToList();
+                        if (!originalLines.Any(line => line.Contains("</assemblyBinding>")))
+                        {
+                            return exeWasFixed;
+                        }
 
                         for (int i = 0; i < originalLines.Count; i++)
                         {
@@ -66,6 +73,7 @@ namespace Tekla_MIVITIX_export
                     else
                     {
                         Trace.WriteLine("[GARRIVEL] FixExeConfig Original config file was missing!");
+                        return exeWasFixed;
                     }
 
                     Trace.WriteLine("[GARRIVEL] FixExeConfig delete " + addConfigFile);

@@ -57,6 +57,21 @@ namespace Tekla_MIVITIX_export
                         values[i] = Math.Round(Convert.ToDouble(values[i]), 3).ToString();
                     }
                 }
+                //Rounding can make rows of the same item: they are joined as WriteResult joins them
+                var sameItemRow = temp.Keys.FirstOrDefault(x => NonSummableMatch(x, string.Join(";", values)));
+                if (sameItemRow != null)
+                {
+                    count += temp[sameItemRow];
+                    temp.Remove(sameItemRow);
+                    var oldSplit = sameItemRow.Split(';');
+                    for (int i = 0; i < values.Length - 1; i++)
+                    {
+                        if (_config.Columns[i].Summing && IsDouble(oldSplit[i]) && IsDouble(values[i]))
+                        {
+                            values[i] = Math.Round(Convert.ToDouble(oldSplit[i]) + Convert.ToDouble(values[i]), 3).ToString();
+                        }
+                    }
+                }
                 var newKey = values[0];
                 for (int i = 1; i < values.Length; i++)
                 {

@@ -37,6 +37,11 @@ namespace LcaService
         private readonly Dictionary<string, string> accounts;
 
         /// <summary>
+        /// The access tokens that logins were given.
+        /// </summary>
+        private readonly HashSet<string> accessTokens = new HashSet<string>();
+
+        /// <summary>
         /// Rows of data\resources.csv: resource id, name, unit and kg CO2e per unit.
         /// </summary>
         private readonly List<string[]> resources;
@@ -128,7 +133,9 @@ namespace LcaService
                 var form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
                 if (form["username"] != null && this.accounts.TryGetValue(form["username"], out var password) && password == form["password"])
                 {
-                    Reply(context, 200, new JObject { ["token"] = Guid.NewGuid().ToString(), ["expires"] = DateTime.Now.AddHours(1) }.ToString(), "application/json");
+                    var token = Guid.NewGuid().ToString();
+                    this.accessTokens.Add(token);
+                    Reply(context, 200, new JObject { ["token"] = token, ["expires"] = DateTime.Now.AddHours(1) }.ToString(), "application/json");
                 }
                 else
                 {
@@ -182,7 +189,8 @@ namespace LcaService
 
         /// <summary>
         /// Stores the multipart upload's importFile under its fileToken and answers with the stored
-        /// import file path. A wrong securityToken gets an HTML error page.
+        /// import file path. A wrong securityToken, or a Bearer access token that no login was
+        /// given, gets an HTML error page.
         /// </summary>
         private void StartCalculationRequest(HttpListenerContext context)
         {
@@ -192,6 +200,13 @@ namespace LcaService
             if (Encoding.UTF8.GetString(fields["securityToken"]) != this.securityToken)
             {
                 Reply(context, 403, Page("Import refused: the security token is not valid", new string[0][]), "text/html");
+                return;
+            }
+
+            var authorization = context.Request.Headers["Authorization"];
+            if (authorization != null && !this.accessTokens.Contains(authorization.Substring("Bearer".Length).Trim()))
+            {
+                Reply(context, 401, Page("Import refused: the access token is not valid", new string[0][]), "text/html");
                 return;
             }
 

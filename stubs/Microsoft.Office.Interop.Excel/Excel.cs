@@ -39,6 +39,11 @@ namespace Microsoft.Office.Interop.Excel
     public class Application
     {
         public Workbooks Workbooks { get; } = new Workbooks();
+
+        public void Quit()
+        {
+            this.Workbooks.Close();
+        }
     }
 
     public class Workbooks
