@@ -18,7 +18,7 @@ public class ProgramTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
-    static readonly string ProgramFolder = Path.Combine(Root, "002_TeklaMIVITIXexport", "bin", "Debug", "net48");
+    static readonly string ProgramFolder = Path.Combine(Root, "Tekla_MIVITIX_export", "bin", "Debug", "net48");
 
     public ProgramTests() => TestEnvironment.Start();
 
@@ -29,7 +29,7 @@ public class ProgramTests
     {
         var model = TestEnvironment.Folder("model-" + Guid.NewGuid());
         File.Copy(Path.Combine(Root, "stubs", "SampleModel", "model.txt"), Path.Combine(model, "model.txt"));
-        File.Copy(Path.Combine(Root, "002_TeklaMIVITIXexport", Constants.EXPORT_SETTINGS_FILE), Path.Combine(model, Constants.EXPORT_SETTINGS_FILE));
+        File.Copy(Path.Combine(Root, "Tekla_MIVITIX_export", Constants.EXPORT_SETTINGS_FILE), Path.Combine(model, Constants.EXPORT_SETTINGS_FILE));
         Environment.SetEnvironmentVariable("TEKLA_MODEL", model);
         Environment.SetEnvironmentVariable("TEKLA_VERSION", version);
         Environment.SetEnvironmentVariable("XSBIN", xsbin);
