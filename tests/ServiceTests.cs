@@ -76,7 +76,7 @@ public class ServiceTests
         var folder = TestEnvironment.Folder("Seltator/LCA2018i");
         var workbook = Path.Combine(folder, "existing.xlsx");
         var api = new Interface();
-        Http.getSecurityToken(Token, "test");
+        Http.SetSecurityToken(Token, "test");
 
         api.TestWriteExcel(workbook, "2018i", "1.0");
         api.TestWriteAll(workbook, "2018i", "1.0");

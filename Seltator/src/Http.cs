@@ -23,7 +23,7 @@ namespace Seltator
         /// <summary>
         /// Keeps the security token and the originating system for the requests that follow.
         /// </summary>
-        public static void getSecurityToken(string token, string originatingsystem)
+        public static void SetSecurityToken(string token, string originatingsystem)
         {
             securityToken = token;
             originatingSystem = originatingsystem;

@@ -29,7 +29,7 @@ namespace Seltator
 
         public IEnumerable<CalculationResult> StartCalculationRequest(string fileName, List<MaterialInfo> materials, string revitversion, string pluginversion, List<string> addPropnames, double grossArea, UnitTypes thicknessUnits, string securitytoken, string originatingsystem, bool bypassCache)
         {
-            Http.getSecurityToken(securitytoken, originatingsystem);
+            Http.SetSecurityToken(securitytoken, originatingsystem);
             var callServices = false;
             // The cache file can replace the in-memory dictionary. If the file is missing or
             // unreadable, the dictionary stays as it was, and it may still be null.
@@ -62,15 +62,11 @@ namespace Seltator
             {
                 return this.UpdateResults(materials);
             }
-            else
-            {
-                Enumerable.Empty<string>();
-            }
 
-            var exc = new ExcelExport();
+            var excelExport = new ExcelExport();
             try
             {
-                exc.FillSheet(fileName, materials, revitversion, addPropnames, grossArea, thicknessUnits);
+                excelExport.FillSheet(fileName, materials, revitversion, addPropnames, grossArea, thicknessUnits);
 
                 // The path must match where FillSheet wrote the workbook. GetCalculationResult
                 // rebuilds the same path from fileName and revitversion.
@@ -101,16 +97,14 @@ namespace Seltator
             // This is declared outside the loops. A material whose Unit matches no case below
             // has quantity 0.
             var quantity = 0d;
-            var dict = new Dictionary<QuintileKey, double>();
-            var dict2 = new Dictionary<QuintileKey, double>();
+            var absoluteByKey = new Dictionary<QuintileKey, double>();
+            var intensityByKey = new Dictionary<QuintileKey, double>();
 
             var totalCO2e = 0d;
             try
             {
                 var results = new List<CalculationResult>();
 
-                dict = new Dictionary<QuintileKey, double>();
-                dict2 = new Dictionary<QuintileKey, double>();
                 // The first pass only sums the grand total. PercentOfTotal needs the total before
                 // any share can be computed, so this pass must finish before the second loop.
                 foreach (var material in materials)
@@ -205,8 +199,8 @@ namespace Seltator
                     {
                         // Add throws if two materials produce an equal QuintileKey. The catch
                         // below then shows the message and the whole call returns null.
-                        dict.Add(new QuintileKey(category, ifcClass, materialName, type, unit, thickness, resultAbsolute), resultAbsolute);
-                        dict2.Add(new QuintileKey(category, ifcClass, materialName, type, unit, thickness, resultAbsolute), co2eByVolume);
+                        absoluteByKey.Add(new QuintileKey(category, ifcClass, materialName, type, unit, thickness, resultAbsolute), resultAbsolute);
+                        intensityByKey.Add(new QuintileKey(category, ifcClass, materialName, type, unit, thickness, resultAbsolute), co2eByVolume);
                     }
 
                     var result = new CalculationResult
@@ -236,18 +230,18 @@ namespace Seltator
                 {
                     // Share is rounded to one decimal, for example 30 of a 120 total gives 25.0. A
                     // zero total makes the division yield NaN or infinity rather than throw.
-                    r.PercentOfTotal = Math.Round((r.ResultAbsolute / (double)totalCO2e) * 100, 1);
+                    r.PercentOfTotal = Math.Round((r.ResultAbsolute / totalCO2e) * 100, 1);
                 }
 
                 // Ranked from largest to smallest absolute emissions, so quintile 1 holds the
                 // biggest contributors.
-                dict = dict.OrderByDescending(x => x.Value).ToDictionary(x => x.Key, x => x.Value);
+                absoluteByKey = absoluteByKey.OrderByDescending(x => x.Value).ToDictionary(x => x.Key, x => x.Value);
                 var quintileNumber = 1;
                 // Quintile bounds are rounded cumulative fifths, and Math.Round rounds halves to
                 // even. For example, 7 items give a step of 1.4 and bounds 1, 3, 4 and 6. Ranks 1
                 // to 7 then fall into quintiles 1, 2, 2, 3, 4, 4 and 5.
-                var quintile = dict.Count / 5.0;
-                foreach (var item in dict)
+                var quintile = absoluteByKey.Count / 5.0;
+                foreach (var item in absoluteByKey)
                 {
                     // The first result with equal category, class, name, type, unit and absolute
                     // value receives the quintile.
@@ -281,10 +275,10 @@ namespace Seltator
 
                 // Same banding as above, but ranked by factor per unit (intensity) instead of
                 // absolute emissions.
-                dict2 = dict2.OrderByDescending(x => x.Value).ToDictionary(x => x.Key, x => x.Value);
+                intensityByKey = intensityByKey.OrderByDescending(x => x.Value).ToDictionary(x => x.Key, x => x.Value);
                 quintileNumber = 1;
-                quintile = dict2.Count / 5.0;
-                foreach (var item in dict2)
+                quintile = intensityByKey.Count / 5.0;
+                foreach (var item in intensityByKey)
                 {
                     var r = results.FirstOrDefault(p => p.Category == item.Key.Category && p.Class == item.Key.Class && p.IFCMaterial == item.Key.Name && p.Type == item.Key.Type && p.Unit == item.Key.Unit && p.ResultAbsolute == item.Key.Absolute);
                     if (r != null)
@@ -329,14 +323,14 @@ namespace Seltator
         /// </summary>
         public IEnumerable<CalculationResult> GetCalculationResult(string fileName, string revitversion, string pluginversion, string securitytoken)
         {
-            Http.getSecurityToken(securitytoken, string.Empty);
+            Http.SetSecurityToken(securitytoken, string.Empty);
             var result = Environment.ExpandEnvironmentVariables("%Appdata%") + "\\Seltator\\LCA" + revitversion + "\\" + fileName + ".xlsx";
             fileName = Path.GetFileName(result);
             var stream = Http.GetResultsHttpTask(result, fileName, revitversion, pluginversion);
             if (stream != null)
             {
-                var exopt = new ExcelImport();
-                var results = exopt.GetCalculationResults(stream);
+                var excelImport = new ExcelImport();
+                var results = excelImport.GetCalculationResults(stream);
 
                 // The cache is replaced, not merged. After saving, the file holds only the
                 // materials from the last upload.
@@ -467,7 +461,6 @@ namespace Seltator
                     {
                         this.dictApiCache = new Dictionary<CacheKey, Tuple<string, string, double, string, string, string>>();
                         this.dictApiCache = ReadCache(file);
-                        file.Close();
                     }
                 }
             }
@@ -488,7 +481,6 @@ namespace Seltator
                 {
                     this.dictApiCache = new Dictionary<CacheKey, Tuple<string, string, double, string, string, string>>();
                     this.dictApiCache = ReadCache(file);
-                    file.Close();
                     return this.dictApiCache;
                 }
             }
@@ -570,13 +562,12 @@ namespace Seltator
         /// </summary>
         public string StartCalculationOnWeb(string fileName, List<MaterialInfo> materials, string revitversion, string pluginversion, List<string> addPropnames, double grossArea, UnitTypes thicknessUnits, string securitytoken, string originatingsystem)
         {
-            Http.getSecurityToken(securitytoken, originatingsystem);
-            Enumerable.Empty<string>();
+            Http.SetSecurityToken(securitytoken, originatingsystem);
 
-            var exc = new ExcelExport();
+            var excelExport = new ExcelExport();
             try
             {
-                exc.FillSheet(fileName, materials, revitversion, addPropnames, grossArea, thicknessUnits);
+                excelExport.FillSheet(fileName, materials, revitversion, addPropnames, grossArea, thicknessUnits);
                 var result = Environment.ExpandEnvironmentVariables("%Appdata%") + "\\Seltator\\LCA" + revitversion + "\\" + fileName + ".xlsx";
                 fileName = Path.GetFileName(result);
                 return Http.startHttpTask(result, fileName, revitversion, pluginversion);
@@ -600,8 +591,8 @@ namespace Seltator
             if (stream != null)
             {
                 filePath = Path.GetDirectoryName(filePath) + "\\results.xls";
-                var exopt = new ExcelImport();
-                exopt.WriteExcel(stream, filePath);
+                var excelImport = new ExcelImport();
+                excelImport.WriteExcel(stream, filePath);
             }
         }
 
@@ -617,8 +608,8 @@ namespace Seltator
             var stream = Http.GetResultsHttpTask(filePath, filename, revitversion, pluginversion);
             if (stream != null)
             {
-                var exopt = new ExcelImport();
-                return exopt.GetCalculationResults(stream);
+                var excelImport = new ExcelImport();
+                return excelImport.GetCalculationResults(stream);
             }
 
             return null;
@@ -658,25 +649,25 @@ namespace Seltator
 
         public bool UpdateResourceLibrary(string filePath, string securitytoken)
         {
-            Http.getSecurityToken(securitytoken, string.Empty);
+            Http.SetSecurityToken(securitytoken, string.Empty);
             return Http.GetResourceLibrary(filePath);
         }
 
         public bool UpdateMaterials(string filePath, string securitytoken)
         {
-            Http.getSecurityToken(securitytoken, string.Empty);
+            Http.SetSecurityToken(securitytoken, string.Empty);
             return Http.RefreshMaterials(filePath);
         }
 
         public bool UpdateBenchmarks(string filePath, string securitytoken)
         {
-            Http.getSecurityToken(securitytoken, string.Empty);
+            Http.SetSecurityToken(securitytoken, string.Empty);
             return Http.RefreshBenchmarks(filePath);
         }
 
         public bool UpdateBenchmarks2(string filePath, string securitytoken)
         {
-            Http.getSecurityToken(securitytoken, string.Empty);
+            Http.SetSecurityToken(securitytoken, string.Empty);
             return Http.RefreshBenchmarks2(filePath);
         }
 
@@ -693,8 +684,8 @@ namespace Seltator
             if (stream != null)
             {
                 filePath = Path.GetDirectoryName(filePath) + "\\resultsall.xls";
-                var exopt = new ExcelImport();
-                exopt.WriteExcel(stream, filePath);
+                var excelImport = new ExcelImport();
+                excelImport.WriteExcel(stream, filePath);
             }
         }
 
