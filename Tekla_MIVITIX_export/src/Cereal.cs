@@ -164,7 +164,6 @@ namespace Tekla_MIVITIX_export
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(ExportData));
                 ExportData exportDataFormat = serializer.Deserialize(reader) as ExportData;
-                reader.Close();
                 return exportDataFormat;
             }
         }

@@ -76,12 +76,10 @@ namespace Tekla_MIVITIX_export
          string functionsCode = codeStructureStart;
          // Snippets are spliced in as raw source, so each must be valid statements that either
          // return a value or fall through to the default return.
-         string code1 = partTypeStructure.Replace("//CODE_HERE", config.GetPartType);
-         functionsCode += code1;
+         functionsCode += partTypeStructure.Replace("//CODE_HERE", config.GetPartType);
          log.WriteLog("CustomFunctions: GetPartType");
 
-         string code2 = quantityTypeStructure.Replace("//CODE_HERE", config.GetQuantityType);
-         functionsCode += code2;
+         functionsCode += quantityTypeStructure.Replace("//CODE_HERE", config.GetQuantityType);
          log.WriteLog("CustomFunctions: GetQuantityType");
 
          // Properties with a Type other than "double", "int" or "string" are skipped without a log
@@ -92,18 +90,15 @@ namespace Tekla_MIVITIX_export
             log.WriteLog("CustomFunctions: " + custom.PropertyName);
             if (custom.Type == "double")
             {
-               string code = customPropertyStructureDouble.Replace("_NN_", custom.PropertyName).Replace("//CODE_HERE", custom.Code);
-               functionsCode += code;
+               functionsCode += customPropertyStructureDouble.Replace("_NN_", custom.PropertyName).Replace("//CODE_HERE", custom.Code);
             }
             else if (custom.Type == "int")
             {
-               string code = customPropertyStructureInt.Replace("_NN_", custom.PropertyName).Replace("//CODE_HERE", custom.Code);
-               functionsCode += code;
+               functionsCode += customPropertyStructureInt.Replace("_NN_", custom.PropertyName).Replace("//CODE_HERE", custom.Code);
             }
             else if (custom.Type == "string")
             {
-               string code = customPropertyStructureString.Replace("_NN_", custom.PropertyName).Replace("//CODE_HERE", custom.Code);
-               functionsCode += code;
+               functionsCode += customPropertyStructureString.Replace("_NN_", custom.PropertyName).Replace("//CODE_HERE", custom.Code);
             }
          }
 

@@ -146,7 +146,7 @@ namespace Tekla_MIVITIX_export
                      // finished.
                      var tmpResponse = response.Result;
                      string contentData = tmpResponse.Content.ReadAsStringAsync().Result;
-                     _log.WriteLog("POST result: " + tmpResponse.ReasonPhrase.ToString());
+                     _log.WriteLog("POST result: " + tmpResponse.ReasonPhrase);
                      // On failure the server's reply is saved next to the workbook as .html and
                      // opened, so the user can read the error page.
                      if (!tmpResponse.IsSuccessStatusCode)
@@ -206,16 +206,16 @@ namespace Tekla_MIVITIX_export
                string token = GetUsername().ToString();
                System.Console.WriteLine();
                IEnumerable<CalculationResult> results = api.StartCalculationRequest(
-                  _excelPath, //string path,
-                  new List<MaterialInfo>(), //List < MaterialInfo > materials,
-                  "2018i", //string fileformat,
-                  "1.0", //string schemaVersion,
-                  new List<string>(), //String programVersions,
-                  0, //double floorArea,
-                  Seltator.UnitTypes.METRIC, //UnitTypes units,
-                  token, //String bearerToken = "1",
-                  "Tekla", //String componentName = "1",
-                  false //Boolean waitCalculation = true
+                  _excelPath, //string fileName,
+                  new List<MaterialInfo>(), //List<MaterialInfo> materials,
+                  "2018i", //string revitversion,
+                  "1.0", //string pluginversion,
+                  new List<string>(), //List<string> addPropnames,
+                  0, //double grossArea,
+                  Seltator.UnitTypes.METRIC, //UnitTypes thicknessUnits,
+                  token, //string securitytoken,
+                  "Tekla", //string originatingsystem,
+                  false //bool bypassCache
                   );
                _log.WriteLog(results.Count().ToString() + " calculation results returned");
             }

@@ -37,11 +37,11 @@ namespace Tekla_MIVITIX_export
             {
                 UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
                 string path = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
-                string exePath = Path.GetFileName(Uri.UnescapeDataString(uri.Path));
+                string exeName = Path.GetFileName(Uri.UnescapeDataString(uri.Path));
                 string configExtension = ".config";
                 string extraLinesExtension = configExtension + ".additional";
 
-                var addConfigFile = Path.Combine(path, exePath + extraLinesExtension);
+                var addConfigFile = Path.Combine(path, exeName + extraLinesExtension);
                 Trace.WriteLine("[GARRIVEL] FixExeConfig File.Exists: " + addConfigFile + "??");
                 if (File.Exists(addConfigFile))
                 {
@@ -49,7 +49,7 @@ namespace Tekla_MIVITIX_export
 
                     var addLines = File.ReadAllLines(addConfigFile).ToList();
 
-                    var configFile = Path.Combine(path, exePath + configExtension);
+                    var configFile = Path.Combine(path, exeName + configExtension);
                     if (File.Exists(configFile))
                     {
                         var originalLines = File.ReadAllLines(configFile).ToList();
@@ -80,7 +80,7 @@ namespace Tekla_MIVITIX_export
                     File.Delete(addConfigFile);
 
                     Process procMyapp = new Process();
-                    procMyapp.StartInfo.FileName = exePath;
+                    procMyapp.StartInfo.FileName = exeName;
                     procMyapp.StartInfo.WorkingDirectory = path;
                     Trace.WriteLine("[GARRIVEL] FixExeConfig start " + procMyapp.StartInfo.FileName + " in " + procMyapp.StartInfo.WorkingDirectory);
                     procMyapp.Start();

@@ -45,7 +45,7 @@ namespace Tekla_MIVITIX_export
 
         public void RoundValues()
         {
-            Dictionary<string, int> temp = new Dictionary<string, int>();
+            Dictionary<string, int> roundedRows = new Dictionary<string, int>();
             foreach (var key in DataStrings.Keys)
             {
                 var count = DataStrings[key];
@@ -58,11 +58,11 @@ namespace Tekla_MIVITIX_export
                     }
                 }
                 //Rounding can make rows of the same item: they are joined as WriteResult joins them
-                var sameItemRow = temp.Keys.FirstOrDefault(x => NonSummableMatch(x, string.Join(";", values)));
+                var sameItemRow = roundedRows.Keys.FirstOrDefault(x => NonSummableMatch(x, string.Join(";", values)));
                 if (sameItemRow != null)
                 {
-                    count += temp[sameItemRow];
-                    temp.Remove(sameItemRow);
+                    count += roundedRows[sameItemRow];
+                    roundedRows.Remove(sameItemRow);
                     var oldSplit = sameItemRow.Split(';');
                     for (int i = 0; i < values.Length - 1; i++)
                     {
@@ -77,9 +77,9 @@ namespace Tekla_MIVITIX_export
                 {
                     newKey += ";" + values[i];
                 }
-                temp.Add(newKey, count);
+                roundedRows.Add(newKey, count);
             }
-            DataStrings = temp;
+            DataStrings = roundedRows;
         }
 
         public string GetHeaders()
@@ -312,14 +312,14 @@ namespace Tekla_MIVITIX_export
         private bool NonSummableMatch(string oldRow, string newRow)
         {
             bool match = false;
-            var ov = oldRow.Split(';');
-            var nv = newRow.Split(';');
-            for (int i = 0; i < ov.Length - 1; i++)
+            var oldValues = oldRow.Split(';');
+            var newValues = newRow.Split(';');
+            for (int i = 0; i < oldValues.Length - 1; i++)
             {
                 if (!_config.Columns[i].Summing)
                 {
                     match = true;
-                    if (ov[i] != nv[i])
+                    if (oldValues[i] != newValues[i])
                     {
                         match = false;
                         break;
@@ -334,7 +334,7 @@ namespace Tekla_MIVITIX_export
             string key = row;
             int count = 1;
 
-            var rowAndDate = row.Split(';');
+            var newSplit = row.Split(';');
             List<string> sameItemRows = DataStrings.Keys.Where(x => NonSummableMatch(x, row))?.ToList();
             if (sameItemRows != null && sameItemRows.Count > 0)
             {
@@ -345,9 +345,9 @@ namespace Tekla_MIVITIX_export
 
                 for (int i = 0; i < oldSplit.Length - 1; i++)
                 {
-                    if (_config.Columns[i].Summing && IsDouble(oldSplit[i]) && IsDouble(rowAndDate[i]))
+                    if (_config.Columns[i].Summing && IsDouble(oldSplit[i]) && IsDouble(newSplit[i]))
                     {
-                        oldSplit[i] = (Convert.ToDouble(oldSplit[i]) + Convert.ToDouble(rowAndDate[i])).ToString();
+                        oldSplit[i] = (Convert.ToDouble(oldSplit[i]) + Convert.ToDouble(newSplit[i])).ToString();
                     }
                 }
                 key = oldSplit[0];
